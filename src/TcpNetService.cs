@@ -216,7 +216,7 @@ namespace Typhoon.Client.Network
 				mSocketAsyncConnected.Completed += AsyncConnected;//定义回调事件
                 mSocketAsyncConnected.RemoteEndPoint = mIPEndPoint;
                 Log("[INFO]: ConnectAsync IP:{0} Port:{1} AddressFamily:{2}", mIPEndPoint.Address, mIPEndPoint.Port, mIPEndPoint.AddressFamily);
-                mSocket.ConnectAsync(mSocketAsyncConnected);
+                if (!mSocket.ConnectAsync(mSocketAsyncConnected)) AsyncConnected(mSocket, mSocketAsyncConnected);
             }
 			catch (SocketException e)  
 			{
