@@ -143,6 +143,10 @@ namespace Typhoon.Client.Network
             // stopped service still raises OnInterrupt.
             if (!IsRunning())
             {
+                // Queued once for SendInterruptPacket.
+                if (!mInterruptPacket.Contains(packet))
+                    mInterruptPacket.Add(packet);
+
                 if (OnInterrupt != null)
                 {
                     OnInterrupt();

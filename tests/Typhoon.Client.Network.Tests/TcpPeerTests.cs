@@ -4,6 +4,7 @@ using System.Net;
 using System.Net.Sockets;
 using System.Text;
 using System.Threading;
+using System.Threading.Tasks;
 using Typhoon.Client.Base;
 using Typhoon.Client.Stubs;
 using Xunit;
@@ -151,6 +152,30 @@ namespace Typhoon.Client.Network.Tests
 			Pump(peer, () => received.Count == 2);
 			Assert.Equal("7:hello 8:world ", Texts(received));
 			peer.StopService();
+		}
+
+		[Fact]
+		public void InterruptedPacketsAreResentInOrder()
+		{
+			TcpPeer peer = new TcpPeer();
+			int interrupts = 0;
+			List<NetPacket> received = new List<NetPacket>();
+			peer.OnInterrupt += () => interrupts++;
+			peer.PacketHandler += received.Add;
+			Assert.False(peer.Send(Packet(1, "first")));
+			Assert.False(peer.Send(Packet(2, "second")));
+			Assert.Equal(1, interrupts);
+
+			Connect(peer, mPort);
+			peer.SendInterruptPacket();
+			peer.SendInterruptPacket();
+			peer.Send(Packet(3, "third"));
+			Pump(peer, () => received.Count == 3);
+			Assert.Equal("1:first 2:second 3:third ", Texts(received));
+
+			peer.StopService();
+			peer.Send(Packet(4, "lost"));
+			Assert.True(Task.Run(peer.SendInterruptPacket).Wait(5000));
 		}
 	}
 }
