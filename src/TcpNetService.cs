@@ -257,11 +257,12 @@ namespace Typhoon.Client.Network
 
         protected bool ReConnect()
         {
-            // The old connection is shut down and closed before a blocking Connect to the same
-            // endpoint.
+            // The old connection is shut down and closed before a blocking Connect of a fresh socket
+            // to the same endpoint.
             mSocket.Shutdown(SocketShutdown.Both);
             mSocket.Disconnect(true);
             mSocket.Close();
+            mSocket = new Socket(mIPEndPoint.AddressFamily, mSocketType, mProtocolType);
             mSocket.Connect(mIPEndPoint); 
             return true;
         }

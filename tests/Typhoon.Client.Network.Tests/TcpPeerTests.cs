@@ -177,5 +177,27 @@ namespace Typhoon.Client.Network.Tests
 			peer.Send(Packet(4, "lost"));
 			Assert.True(Task.Run(peer.SendInterruptPacket).Wait(5000));
 		}
+
+		private class ReconnectingPeer : TcpPeer
+		{
+			public bool CallReConnect()
+			{
+				return ReConnect();
+			}
+		}
+
+		[Fact]
+		public void ReConnectSendsAndReceivesAgain()
+		{
+			ReconnectingPeer peer = new ReconnectingPeer();
+			List<NetPacket> received = new List<NetPacket>();
+			peer.PacketHandler += received.Add;
+			Connect(peer, mPort);
+			Assert.True(peer.CallReConnect());
+			peer.Send(Packet(5, "again"));
+			Pump(peer, () => received.Count == 1);
+			Assert.Equal("5:again ", Texts(received));
+			peer.StopService();
+		}
 	}
 }
