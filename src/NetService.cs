@@ -95,17 +95,15 @@ namespace Typhoon.Client.Network
 		public virtual bool StartService(string addr, int port)
 		{
 			IPAddress address;
-			if (!IPAddress.TryParse(addr, out address))
+			try
 			{
-				try
-				{
-					address = Dns.GetHostAddresses(addr)[0];
-				}
-				catch (Exception e)
-				{
-					Log("[ERROR]: Cannot resolve {0}: {1}", addr, e.Message);
-					return false;
-				}
+				// An IP address is returned as it is, without a lookup.
+				address = Dns.GetHostAddresses(addr)[0];
+			}
+			catch (Exception e)
+			{
+				Log("[ERROR]: Cannot resolve {0}: {1}", addr, e.Message);
+				return false;
 			}
 
 			if (mSocket != null)
