@@ -181,11 +181,12 @@ namespace Typhoon.Client.Network
             {
                 Log("[ERROR]: Socket error when calling Send() with exception. ");
                 Log(e.ToString() + " ");
+                ms.Close();
+                return false;
             }
 
             ms.Close();
-            // Returns true even when Send threw; only a stopped service or an invalid packet gives
-            // false.
+            // Only a stopped service, an invalid packet or a failed Send gives false.
             return true;
         }
 

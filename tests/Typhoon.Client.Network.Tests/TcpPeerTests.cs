@@ -121,6 +121,17 @@ namespace Typhoon.Client.Network.Tests
 			Assert.Equal(65535, received[2].Message.Length);
 			Assert.Equal(received, mHandled);
 			Assert.Contains("[INFO]: SendData Packet cmd = 8", logs);
+
+			// A connection that the server has reset: Send reports the failure.
+			TcpListener listener = new TcpListener(IPAddress.Loopback, 0);
+			listener.Start();
+			Connect(peer, ((IPEndPoint)listener.LocalEndpoint).Port);
+			Socket server = listener.AcceptSocket();
+			server.LingerState = new LingerOption(true, 0);
+			server.Close();
+			listener.Stop();
+			Thread.Sleep(100);
+			Assert.False(peer.Send(Packet(7, "lost")));
 			peer.StopService();
 		}
 
