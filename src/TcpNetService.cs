@@ -137,8 +137,8 @@ namespace Typhoon.Client.Network
         {
             Log("[INFO]: SendData Packet cmd = " + packet.Head.Command);
             Log("[INFO]: IsRunning this.ServiceStat:{0} this.mSocket:{1} this.mSocket.Connected:{2}", 
-                                                this.ServiceState,this.mSocket == null ? false : true,
-                                                this.mSocket != null ? this.mSocket.Connected : false );
+                                                this.ServiceState,this.mSocket != null,
+                                                this.mSocket != null && this.mSocket.Connected );
             // The running check comes before the null check on packet, so a null packet on a
             // stopped service still raises OnInterrupt.
             if (!IsRunning())
