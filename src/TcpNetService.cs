@@ -106,8 +106,8 @@ namespace Typhoon.Client.Network
             try
             {
                 MemoryStream ms = new MemoryStream();
-                ms.WriteByte((byte)192);
-                ms.WriteByte((byte)241);
+                ms.WriteByte(192);
+                ms.WriteByte(241);
                 ms.Seek(0, SeekOrigin.Begin);
                 // Only the two bytes written are sent; GetBuffer may return a larger array.
                 mSocket.Send(ms.GetBuffer(), 0, 2, SocketFlags.None);
