@@ -198,8 +198,7 @@ namespace Typhoon.Client.Network
         {
             for(int index=0; index < mInterruptPacket.Count; index++)
             {
-                NetPacket packet = mInterruptPacket[index];
-                SendData(packet);
+                SendData(mInterruptPacket[index]);
             }
 
             mInterruptPacket.Clear();
