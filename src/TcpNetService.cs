@@ -216,11 +216,11 @@ namespace Typhoon.Client.Network
             }
             try
             {
-				SocketAsyncEventArgs mSocketAsyncConnected = new SocketAsyncEventArgs();
-				mSocketAsyncConnected.Completed += AsyncConnected;//定义回调事件
-                mSocketAsyncConnected.RemoteEndPoint = mIPEndPoint;
+				SocketAsyncEventArgs socketAsyncConnected = new SocketAsyncEventArgs();
+				socketAsyncConnected.Completed += AsyncConnected;//定义回调事件
+                socketAsyncConnected.RemoteEndPoint = mIPEndPoint;
                 Log("[INFO]: ConnectAsync IP:{0} Port:{1} AddressFamily:{2}", mIPEndPoint.Address, mIPEndPoint.Port, mIPEndPoint.AddressFamily);
-                if (!mSocket.ConnectAsync(mSocketAsyncConnected)) AsyncConnected(mSocket, mSocketAsyncConnected);
+                if (!mSocket.ConnectAsync(socketAsyncConnected)) AsyncConnected(mSocket, socketAsyncConnected);
             }
 			catch (SocketException e)  
 			{
